@@ -20,6 +20,7 @@ public class PermissionService : IPermissionService
 
     public async Task<bool> HasPermission(Guid userId, string permission)
     {
+        PermissionsCacheConsoleLogger.LogCacheRequest(userId, permission);
         var permissions = await UserPermissions(userId);
 
         return permissions.Contains(permission);
