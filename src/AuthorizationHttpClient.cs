@@ -5,8 +5,8 @@ namespace Galvinor.Permissions;
 
 /// <summary>
 /// Typed HttpClient registered in PermissionServiceCollectionExtension; every failure path is
-/// converted into an empty result instead of an exception, so callers never see transport or parse
-/// errors.
+/// converted into a null or empty result instead of an exception, so callers never see transport or
+/// parse errors.
 /// </summary>
 public class AuthorizationHttpClient
 {
@@ -19,7 +19,7 @@ public class AuthorizationHttpClient
         _endpoints = options.Value.Endpoints;
     }
 
-    public async Task<HashSet<string>> GetUserPermissions(Guid userId)
+    public async Task<HashSet<string>?> GetUserPermissions(Guid userId)
     {
         // The path is relative, so it resolves against BaseAddress set at registration; a
         // UserPermissions path with a trailing slash would produce a double slash here.
@@ -30,8 +30,7 @@ public class AuthorizationHttpClient
             using var response = await _httpClient.GetAsync(requestUri);
 
             // Any non-2xx answer, including 404 for an unknown user, is treated as "no
-            // permissions", and PermissionService then caches that empty set for the full
-            // CacheDuration.
+            // permissions"; null tells PermissionService not to cache it.
             if (!response.IsSuccessStatusCode)
             {
                 // Сервис пермишенов недоступен либо ответил ошибкой — деградируем: считаем,
@@ -39,7 +38,7 @@ public class AuthorizationHttpClient
                 Console.WriteLine(
                     $"[Permissions] Сервис вернул {(int)response.StatusCode} ({response.StatusCode}) на GET {requestUri} " +
                     $"для пользователя {userId}. Считаем, что пермишенов нет.");
-                return new HashSet<string>();
+                return null;
             }
 
             // A JSON literal null deserializes to null rather than throwing, which is why the null
@@ -50,7 +49,7 @@ public class AuthorizationHttpClient
                 Console.WriteLine(
                     $"[Permissions] Сервис вернул пустое тело на GET {requestUri} для пользователя {userId}. " +
                     $"Считаем, что пермишенов нет.");
-                return new HashSet<string>();
+                return null;
             }
 
             Console.WriteLine($"[Permissions] С сервиса получено {permissions.Count} пермишен(ов) для пользователя {userId}.");
@@ -61,21 +60,21 @@ public class AuthorizationHttpClient
         {
             Console.WriteLine($"[Permissions] Сервис недоступен (GET {requestUri}, пользователь {userId}): {ex.Message}. " +
                               $"Считаем, что пермишенов нет.");
-            return new HashSet<string>();
+            return null;
         }
         // Таймаут HttpClient'а (CancellationToken, задействованный таймаутом клиента).
         catch (TaskCanceledException ex)
         {
             Console.WriteLine($"[Permissions] Таймаут запроса к сервису (GET {requestUri}, пользователь {userId}): {ex.Message}. " +
                               $"Считаем, что пермишенов нет.");
-            return new HashSet<string>();
+            return null;
         }
         // Некорректный JSON в теле ответа.
         catch (Exception ex) when (ex is System.Text.Json.JsonException or NotSupportedException)
         {
             Console.WriteLine($"[Permissions] Не удалось разобрать ответ сервиса (GET {requestUri}, пользователь {userId}): {ex.Message}. " +
                               $"Считаем, что пермишенов нет.");
-            return new HashSet<string>();
+            return null;
         }
     }
 

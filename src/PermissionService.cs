@@ -34,9 +34,10 @@ public class PermissionService : IPermissionService
         if (_cache.TryGetValue(cacheKey, out FrozenSet<string>? cachedPermissions) && cachedPermissions != null)
             return cachedPermissions;
 
-        // Failures arrive as an empty set and are cached like a real answer, so access stays
-        // denied for up to an hour unless the entry is invalidated.
+        // Failures arrive as null: no permissions now, and nothing cached, so the next call asks again.
         var requested = await _authorizationHttpClient.GetUserPermissions(userId);
+        if (requested == null)
+            return FrozenSet<string>.Empty;
         // Ordinal comparison makes Contains case-sensitive, e.g. "Orders.Read" does not match
         // "orders.read".
         var permissions = requested.ToFrozenSet(StringComparer.Ordinal);

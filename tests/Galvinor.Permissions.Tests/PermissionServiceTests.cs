@@ -96,6 +96,10 @@ public class PermissionServiceTests
         };
 
         Assert.Empty(await Permissions(services).UserPermissions(Alice));
+
+        // The failure is not cached: once the service recovers, the next call gets the real answer.
+        handler.Responses[$"/users/{Alice}"] = () => Json("""["Orders.Read"]""");
+        Assert.True(await Permissions(services).HasPermission(Alice, "Orders.Read"));
     }
 
     [Fact]
