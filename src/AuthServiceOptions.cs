@@ -3,7 +3,7 @@ namespace Galvinor.Permissions;
 public class AuthServiceOptions
 {
     /// <summary>Базовый адрес сервиса, отдающего пермишены (например, http://localhost:5050).</summary>
-    public string  BaseUrl { get; set; } = string.Empty;
+    public string BaseUrl { get; set; } = string.Empty;
 
     /// <summary>Пути эндпоинтов сервиса пермишенов (метод GET, пути задаются конфигурацией).</summary>
     public AuthServiceEndpoints Endpoints { get; set; } = new();
